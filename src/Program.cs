@@ -79,7 +79,7 @@ class RescueApp : Form
         Busy(true);status.Text=mode=="Check"?"Checking authenticated release metadata...":"Verifying update...";
         // The app exits only when the update script reports a result starting with "Validated
         // update"; the script receives this process id.
-        try{string exe=Application.ExecutablePath;string result=await Run("update.ps1","-Mode "+mode+" -ManifestUrl "+Manifest+" -CurrentVersion "+Version+" -CurrentExe \""+exe+"\" -AppPid "+Process.GetCurrentProcess().Id);status.Text=result;if(mode=="Apply"&&result.StartsWith("Validated update"))Application.Exit();}
+        try{string exe=Application.ExecutablePath;string result=await Run("update.ps1","-Mode "+mode+" -ManifestUrl "+Manifest+" -CurrentVersion "+Version+" -CurrentExe \""+exe+"\" -AppPid "+Process.GetCurrentProcess().Id);status.Text=result;if(mode=="Apply"&&result.StartsWith("Validated update")){busy=false;Application.Exit();}}
         catch(Exception ex){status.Text=ex.Message;}finally{Busy(false);}
     }
     [STAThread] static void Main(string[] args){
