@@ -1,11 +1,3 @@
-using System.Drawing.Drawing2D;
-using System.Net.NetworkInformation;
-using System.Net.Sockets;
-using System.Runtime.Remoting;
-using System.Security.Principal;
-using System.Security.Cryptography;
-using System.Web.Script.Serialization;
-using System.Windows.Forms;
 class AppRow {
     public string Key { get; set; }
     public string Name { get; set; }
