@@ -32,7 +32,7 @@ class RescueApp : Form
             }finally{try{File.Delete(path);}catch{}}
         }
     }
-    static async Task<string> Run(string resource,string arguments){var job=new ScriptJob();job.resource=resource;job.arguments=arguments;return await Task.Run(new Func<string>(job.Execute));}
+    static async Task<string> Run(string resource,string arguments){return await Task.Run(new ScriptJob{resource=resource,arguments=arguments}.Execute);}
     private RescueApp()
     {
         Text="ChatGPT Rescue "+Version; ClientSize=new Size(685,408); StartPosition=FormStartPosition.CenterScreen; Font=new Font("Segoe UI",10F);
@@ -69,7 +69,7 @@ class RescueApp : Form
         if(selected.Count==0)return;Busy(true);status.Text="Restarting selected instances...";
         // The selected keys go to the script as Base64 of JSON, so quotes and spaces in keys
         // cannot break the PowerShell command line.
-        try{var p=Convert.ToBase64String(Encoding.UTF8.GetBytes(new JavaScriptSerializer().Serialize(selected)));status.Text=await Run("worker.ps1","-Mode Restart -Selected "+p);}
+        try{status.Text=await Run("worker.ps1","-Mode Restart -Selected "+Convert.ToBase64String(Encoding.UTF8.GetBytes(new JavaScriptSerializer().Serialize(selected))));}
         catch(Exception ex){MessageBox.Show(this,ex.Message,"Restart failure",MessageBoxButtons.OK,MessageBoxIcon.Warning);}finally{Busy(false);}
         // The list is rescanned after every restart attempt, successful or not, so process counts
         // and check marks stay current.
@@ -79,7 +79,7 @@ class RescueApp : Form
         Busy(true);status.Text=mode=="Check"?"Checking authenticated release metadata...":"Verifying update...";
         // The app exits only when the update script reports a result starting with "Validated
         // update"; the script receives this process id.
-        try{string exe=Application.ExecutablePath;string result=await Run("update.ps1","-Mode "+mode+" -ManifestUrl "+Manifest+" -CurrentVersion "+Version+" -CurrentExe \""+exe+"\" -AppPid "+Process.GetCurrentProcess().Id);status.Text=result;if(mode=="Apply"&&result.StartsWith("Validated update")){busy=false;Application.Exit();}}
+        try{string result=await Run("update.ps1","-Mode "+mode+" -ManifestUrl "+Manifest+" -CurrentVersion "+Version+" -CurrentExe \""+Application.ExecutablePath+"\" -AppPid "+Process.GetCurrentProcess().Id);status.Text=result;if(mode=="Apply"&&result.StartsWith("Validated update")){busy=false;Application.Exit();}}
         catch(Exception ex){status.Text=ex.Message;}finally{Busy(false);}
     }
     [STAThread] static void Main(string[] args){
